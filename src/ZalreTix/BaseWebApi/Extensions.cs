@@ -1,0 +1,40 @@
+using ZalreTix.BaseWebApi.Controllers;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Proline.CommonUtils.Extensions;
+using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
+
+namespace ZalreTix.BaseWebApi;
+
+public static class Extensions
+{
+	public static bool IsAnyDevelopment(this IHostEnvironment hostEnvironment)
+	{
+		if (hostEnvironment == null)
+		{
+			throw new ArgumentNullException(nameof(hostEnvironment));
+		}
+
+		return !hostEnvironment.EnvironmentName.In("QA", "Demo", "Sandbox", "Alpha", "Production");
+	}
+
+	public static string? CachedBodyText(this HttpContext context)
+	{
+		string? getPayload = null;
+		if (context.Items.TryGetValue("CachedRequestBody", out object? value) && value is not null)
+		{
+			getPayload = value as string;
+		}
+
+		return getPayload;
+	}
+
+	public static void CopyFileTo(this IFormFile sourceFile, string targetFilePath) => sourceFile.CopyFileToAsync(targetFilePath).GetAwaiter().GetResult();
+
+	public static async Task CopyFileToAsync(this IFormFile sourceFile, string targetFilePath)
+	{
+		using var stream = new FileStream(targetFilePath, FileMode.Create);
+		await sourceFile.CopyToAsync(stream);
+	}
+}
