@@ -30,16 +30,19 @@ namespace BaseWebApi.AOP
 
         [Advice(Kind.Around, Targets = Target.Method)]
         public object? HandleCache(
-            [Argument(Source.Target)] MethodBase methodBase,
-            [Argument(Source.Type)] Func<object[], object?> methodDelegate,
+            [Argument(Source.Metadata)] MethodBase methodBase,
+            [Argument(Source.Target)] Func<object[], object> methodDelegate,
             [Argument(Source.Arguments)] object[] arguments,
-            [Argument(Source.Attributes)] Attribute[] attributes)
+            [Argument(Source.Triggers)] Attribute[] attributes)
         {
             var cacheAttribute = attributes.First(a => a is CacheAttribute) as CacheAttribute;
             if (cacheAttribute is null || string.IsNullOrEmpty(cacheAttribute.Name))
             {
                 throw new ArgumentException("CacheAttribute must have name.");
             }
+
+            // Start the cleanup timer on first use of the cache
+            _ = _cleanupTimer.Value;
 
             // Try to get request results from cache
             //  if can cache then return
@@ -93,7 +96,7 @@ namespace BaseWebApi.AOP
 
             foreach (var cacheName in cacheNamesList)
             {
-                allSucceeded = allSucceeded && _cache.TryRemove(cacheName, out _);
+                allSucceeded = _cache.TryRemove(cacheName, out _) && allSucceeded;
             }
 
             return allSucceeded;

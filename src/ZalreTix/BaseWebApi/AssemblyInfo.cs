@@ -1,4 +1,3 @@
-using ZalreTix.BaseWebApi.Attributes;
 using ZalreTix.BaseWebApi.Middlewares;
 using System.Diagnostics;
 using System.IO;

@@ -1,5 +1,3 @@
-using ZalreTix.BaseWebApi.Attributes;
-using ZalreTix.BaseWebApi.Controllers;
 using ZalreTix.BaseWebApi.Middlewares;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -14,8 +12,6 @@ using Newtonsoft.Json.Converters;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using Proline.CommonUtils.Common;
-using Proline.CommonUtils.Enums;
 using Proline.CommonUtils.Extensions;
 using Proline.CommonUtils.Misc.JsonUtils;
 using Swashbuckle.AspNetCore.Swagger;

@@ -1,4 +1,3 @@
-using ZalreTix.BaseWebApi.Controllers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Proline.CommonUtils.Extensions;

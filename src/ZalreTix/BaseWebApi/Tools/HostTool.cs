@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Http;
-using Proline.CommonUtils.AOP;
+using BaseWebApi.AOP;
 using System;
 using System.Collections.Generic;
 using System.IO;
