@@ -5,6 +5,11 @@ using Newtonsoft.Json.Linq;
 
 namespace Proline.BaseWebApi.Tests;
 
+public class Side(int length)
+{
+	public int Length { get; } = length;
+}
+
 public class Squares
 {
 	public static int Calls;
@@ -15,6 +20,9 @@ public class Squares
 		Calls++;
 		return x * x;
 	}
+
+	[Cache(Name = "TestAreas")]
+	public static int Area(Side side) => side.Length * side.Length;
 
 	[Cache(Name = "TestGreetings")]
 	public string Greet(string name) => "hello " + name;
@@ -35,6 +43,10 @@ public class CacheTests
 
 		Assert.Equal(16, Squares.Square(4));
 		Assert.Equal(calls + 2, Squares.Calls);
+
+		// Objects without their own ToString are told apart by their values.
+		Assert.Equal(4, Squares.Area(new Side(2)));
+		Assert.Equal(9, Squares.Area(new Side(3)));
 
 		await Task.Delay(1100);
 		Assert.Equal(9, Squares.Square(3));

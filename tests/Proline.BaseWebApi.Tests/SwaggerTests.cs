@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -9,26 +11,42 @@ using ZalreTix.BaseWebApi.Middlewares;
 
 namespace Proline.BaseWebApi.Tests;
 
-/// <summary>Answers the BackOffice sign-in call for a@b.c / secret, reached through HttpClient.DefaultProxy.</summary>
+/// <summary>Answers the BackOffice sign-in call for a@b.c / secret over https, reached through HttpClient.DefaultProxy.</summary>
 public sealed class BackOfficeListener : IAsyncLifetime
 {
 	public int Calls;
-	private readonly WebApplication _app = WebApplication.Create();
+	private WebApplication? _app;
+	private readonly TcpListener _proxy = new(IPAddress.Loopback, 0);
+	private readonly X509Certificate2 _certificate = TlsTunnel.CreateCertificate();
+	private readonly X509Store _roots = new(StoreName.Root, StoreLocation.CurrentUser);
 
 	public async Task InitializeAsync()
 	{
+		_roots.Open(OpenFlags.ReadWrite);
+		_roots.Add(_certificate);
+
+		var builder = WebApplication.CreateBuilder();
+		builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0, listen => listen.UseHttps(_certificate)));
+		_app = builder.Build();
 		var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("a@b.c;secret")));
-		_app.Urls.Add("http://127.0.0.1:0");
 		_app.MapPost("/webapi/api/BackOffice/ValidateLoginToApp", (JsonElement body) =>
 		{
 			Interlocked.Increment(ref Calls);
 			return new { isAllowd = body.GetProperty("email").GetString() == "a@b.c" && body.GetProperty("password").GetString() == hash };
 		});
 		await _app.StartAsync();
-		HttpClient.DefaultProxy = new WebProxy(_app.Urls.First(), BypassOnLocal: true);
+		_proxy.Start();
+		_ = TlsTunnel.Run(_proxy, new Uri(_app.Urls.First()).Port);
+		HttpClient.DefaultProxy = new WebProxy("http://" + _proxy.LocalEndpoint, BypassOnLocal: true);
 	}
 
-	public async Task DisposeAsync() => await _app.DisposeAsync();
+	public async Task DisposeAsync()
+	{
+		_proxy.Stop();
+		_roots.Remove(_certificate);
+		_roots.Dispose();
+		await _app!.DisposeAsync();
+	}
 }
 
 public class SwaggerTests(BackOfficeListener backOffice) : IClassFixture<BackOfficeListener>
@@ -47,6 +65,7 @@ public class SwaggerTests(BackOfficeListener backOffice) : IClassFixture<BackOff
 	{
 		await using var app = await StartQa();
 		var client = app.GetTestClient();
+		Assert.All(new[] { "QA", "Demo" }, name => Assert.StartsWith("https://", SwaggerLoginMiddleware.BackOfficeLoginUrlFor(name)));
 		var response = await client.GetAsync("swagger/index.html");
 		Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
 		Assert.Equal("login", response.Headers.Location!.OriginalString);

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
 using AspectInjector.Broker;
+using Newtonsoft.Json;
 
 namespace BaseWebApi.AOP
 {
@@ -223,8 +224,11 @@ namespace BaseWebApi.AOP
                 return $"[{string.Join(", ", elements)}]";
             }
 
-            // Base case: Primitive or unhandled type
-            return arg.ToString();
+            // Base case: Primitive or unhandled type; a type without its own ToString adds its values
+            var text = arg.ToString();
+            return text == arg.GetType().ToString()
+                ? text + JsonConvert.SerializeObject(arg, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore })
+                : text;
         }
 
         #region Helper classes

@@ -25,8 +25,8 @@ namespace ZalreTix.BaseWebApi.Middlewares
 
         private static readonly Dictionary<string, string> BackOfficeHosts = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["Demo"]    = "http://backoffice-demo.example",
-            ["QA"]      = "http://backoffice-qa.example",
+            ["Demo"]    = "https://backoffice-demo.example",
+            ["QA"]      = "https://backoffice-qa.example",
             ["Sandbox"] = "https://backoffice-sandbox.example"
         };
 
