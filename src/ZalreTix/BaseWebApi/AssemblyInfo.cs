@@ -40,8 +40,8 @@ public class AssemblyInfo
 
 	private static Dictionary<string, string> GetPackageVersionDetails()
 	{
-		string cwd = Path.Combine(Environment.CurrentDirectory, "PackageBuildVersion.json");
-		string jsonString = (File.Exists(cwd) ? File.ReadAllText(cwd) : string.Empty);
+		string packageVersionFilePath = Path.Combine(Environment.CurrentDirectory, "PackageBuildVersion.json");
+		string jsonString = (File.Exists(packageVersionFilePath) ? File.ReadAllText(packageVersionFilePath) : string.Empty);
 
 		return Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(jsonString) ?? new Dictionary<string, string>();
 	}

@@ -39,7 +39,7 @@ public static class BaseStartup
 		GlobalDiagnosticsContext.Set("logFolder", assemblyName);
 		var configFile = Path.Combine(logConfigPath, $"nlog.{osPlatformName}.config");
 
-		var loggerConfi = LogManager.Setup().LoadConfigurationFromFile(configFile).GetCurrentClassLogger();
+		var logger = LogManager.Setup().LoadConfigurationFromFile(configFile).GetCurrentClassLogger();
 		foreach (var target in LogManager.Configuration.AllTargets.OfType<FileTarget>())
 		{
 			LogEventInfo logEventInfo = LogEventInfo.CreateNullEvent();
@@ -58,13 +58,13 @@ public static class BaseStartup
 			}
 		}
 
-		loggerConfi.Info(new string('=', 100));
-		loggerConfi.Debug("SetupLogger");
-		loggerConfi.Debug($"osPlatformName: {osPlatformName}");
-		loggerConfi.Debug($"assemblyName: {assemblyName}");
-		loggerConfi.Debug($"configFile: {configFile}");
+		logger.Info(new string('=', 100));
+		logger.Debug("SetupLogger");
+		logger.Debug($"osPlatformName: {osPlatformName}");
+		logger.Debug($"assemblyName: {assemblyName}");
+		logger.Debug($"configFile: {configFile}");
 
-		return loggerConfi;
+		return logger;
 	}
 
 	public static void AddSwagger(this IApplicationBuilder app, Action<SwaggerOptions>? swaggerOptionsFunc = null, Action<SwaggerUIOptions>? swaggerUIOptionsFunc = null)

@@ -20,13 +20,13 @@ public static class Extensions
 
 	public static string? CachedBodyText(this HttpContext context)
 	{
-		string? getPayload = null;
+		string? payload = null;
 		if (context.Items.TryGetValue("CachedRequestBody", out object? value) && value is not null)
 		{
-			getPayload = value as string;
+			payload = value as string;
 		}
 
-		return getPayload;
+		return payload;
 	}
 
 	public static void CopyFileTo(this IFormFile sourceFile, string targetFilePath) => sourceFile.CopyFileToAsync(targetFilePath).GetAwaiter().GetResult();

@@ -252,10 +252,10 @@ namespace ZalreTix.BaseWebApi.Middlewares
                 }
 
                 var json = JObject.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
-                var isAllowd = json.GetValue("isAllowd", StringComparison.OrdinalIgnoreCase);
+                var isAllowed = json.GetValue("isAllowd", StringComparison.OrdinalIgnoreCase);
                 // Access is granted only when "isAllowd" is a real JSON boolean true; a string
                 // "true", a missing field or null all refuse.
-                return (isAllowd != null && isAllowd.Type == JTokenType.Boolean && isAllowd.Value<bool>(), status);
+                return (isAllowed != null && isAllowed.Type == JTokenType.Boolean && isAllowed.Value<bool>(), status);
             }
             catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException)
             {

@@ -57,23 +57,23 @@ namespace ZalreTix.BaseWebApi.Middlewares
                 return false;
             }
 
-            var dot = value.LastIndexOf('|');
+            var signatureSeparator = value.LastIndexOf('|');
             // A value of 0 means the string starts with '|', so there can be no email; -1 means no
             // separator at all.
-            if (dot <= 0)
+            if (signatureSeparator <= 0)
             {
                 return false;
             }
 
-            var separator = value.LastIndexOf('|', dot - 1);
-            if (separator <= 0)
+            var expirySeparator = value.LastIndexOf('|', signatureSeparator - 1);
+            if (expirySeparator <= 0)
             {
                 return false;
             }
 
-            var payload = value.Substring(0, dot);
+            var payload = value.Substring(0, signatureSeparator);
             var expected = Encoding.ASCII.GetBytes(Sign(key, payload));
-            var actual = Encoding.ASCII.GetBytes(value.Substring(dot + 1));
+            var actual = Encoding.ASCII.GetBytes(value.Substring(signatureSeparator + 1));
             // FixedTimeEquals takes the same time whatever the mismatch position and returns false
             // for unequal lengths, so a truncated signature fails here too.
             if (!CryptographicOperations.FixedTimeEquals(expected, actual))
@@ -81,7 +81,7 @@ namespace ZalreTix.BaseWebApi.Middlewares
                 return false;
             }
 
-            var expiry = value.Substring(separator + 1, dot - separator - 1);
+            var expiry = value.Substring(expirySeparator + 1, signatureSeparator - expirySeparator - 1);
             // NumberStyles.None rejects signs, spaces and separators, so only plain digits such as
             // "1700000000" parse.
             if (!long.TryParse(expiry, NumberStyles.None, CultureInfo.InvariantCulture, out var expires))
@@ -95,7 +95,7 @@ namespace ZalreTix.BaseWebApi.Middlewares
                 return false;
             }
 
-            email = value.Substring(0, separator);
+            email = value.Substring(0, expirySeparator);
             return true;
         }
 

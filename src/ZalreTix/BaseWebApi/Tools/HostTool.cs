@@ -35,8 +35,8 @@ public static class HostTool
 			}
 		}
 
-		var realIp = httpContext.Request.Headers.TryGetValue("X-Real-IP", out var realIpStr);
-		if (realIp && IPAddress.TryParse(realIpStr, out var ip) && IsValid(ip, supportV6))
+		var hasRealIp = httpContext.Request.Headers.TryGetValue("X-Real-IP", out var realIpStr);
+		if (hasRealIp && IPAddress.TryParse(realIpStr, out var ip) && IsValid(ip, supportV6))
 		{
 			return (ip, 2);
 		}
