@@ -77,7 +77,7 @@ namespace BaseWebApi.AOP
 
             // Set expireAt based on ExpirySeconds
             DateTime? expireAt = cacheAttribute.ExpirySeconds != -1 ?
-                (DateTime?)DateTime.UtcNow.AddSeconds(cacheAttribute.ExpirySeconds) : null;
+                DateTime.UtcNow.AddSeconds(cacheAttribute.ExpirySeconds) : null;
 
             resultsCacheByNamespace.TryAdd(key, new CacheItem(results, expireAt));
 

@@ -1,4 +1,3 @@
-using ZalreTix.BaseWebApi.Middlewares;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -9,7 +8,7 @@ public class AssemblyInfo
 {
 	public static Dictionary<string, string> GetFullInfo()
 	{
-		var entryAssembly = System.Reflection.Assembly.GetEntryAssembly()!;
+		var entryAssembly = Assembly.GetEntryAssembly()!;
 		var process = Process.GetCurrentProcess();
 
 		var packageVersion = GetPackageVersionDetails();
@@ -25,9 +24,9 @@ public class AssemblyInfo
 				{ "LocalPrivateIP", Tools.HostTool.GetLocalIPAddress(false, true)    ?? "" }
 			};
 
-		info.Add("BuildDate", (GetBuildDate(entryAssembly)).ToString("yyyy/MM/dd HH:mm:ss"));
-		info.Add("StartTime", (process.StartTime.ToUniversalTime()).ToString("yyyy/MM/dd HH:mm:ss"));
-		info.Add("RunningFor", (System.DateTime.Now - process.StartTime).ToString());
+		info.Add("BuildDate", GetBuildDate(entryAssembly).ToString("yyyy/MM/dd HH:mm:ss"));
+		info.Add("StartTime", process.StartTime.ToUniversalTime().ToString("yyyy/MM/dd HH:mm:ss"));
+		info.Add("RunningFor", (DateTime.Now - process.StartTime).ToString());
 
 		var combined = info
 			.Take(4)

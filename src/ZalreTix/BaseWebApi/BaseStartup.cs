@@ -70,15 +70,15 @@ public static class BaseStartup
 	public static void AddSwagger(this IApplicationBuilder app, Action<SwaggerOptions>? swaggerOptionsFunc = null, Action<SwaggerUIOptions>? swaggerUIOptionsFunc = null)
 	{
 		var hostingEnvironment = app.ApplicationServices.GetService<IWebHostEnvironment>();
-		var configuration = app.ApplicationServices.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
+		var configuration = app.ApplicationServices.GetService<IConfiguration>();
 
 		if (SwaggerLoginMiddleware.IsGuarded(hostingEnvironment))
 		{
 			var swaggerLogger = app.ApplicationServices.GetRequiredService<ILogger<SwaggerLoginMiddleware>>();
-			byte[]? sessionKey = SwaggerSessionCookie.ParseKey(Environment.GetEnvironmentVariable("SWAGGER_SESSION_KEY"));
+			byte[]? sessionKey = SwaggerSessionCookie.ParseKey(Environment.GetEnvironmentVariable(SwaggerSessionCookie.KeyVariable));
 			if (sessionKey is null)
 			{
-				swaggerLogger.LogError("{KeyVariable} is missing or invalid (Base64, at least 32 bytes): Swagger returns 503.", "SWAGGER_SESSION_KEY");
+				swaggerLogger.LogError("{KeyVariable} is missing or invalid (Base64, at least 32 bytes): Swagger returns 503.", SwaggerSessionCookie.KeyVariable);
 			}
 
 			string backOfficeLoginUrl = SwaggerLoginMiddleware.BackOfficeLoginUrlFor(hostingEnvironment?.EnvironmentName);

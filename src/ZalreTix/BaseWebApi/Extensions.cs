@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Proline.CommonUtils.Extensions;
-using System.Linq.Expressions;
-using System.Runtime.CompilerServices;
 
 namespace ZalreTix.BaseWebApi;
 

@@ -14,9 +14,7 @@ public class PostStartup : IHostedService
 
 	public async Task StartAsync(CancellationToken cancellationToken)
 	{
-		var hosted = _hostedServices.ToList();
-
-		foreach (var service in hosted)
+		foreach (var service in _hostedServices)
 		{
 			await service.Initialize();
 		}
